@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MdcuCompanion
+{
+	public partial class App : Application
+	{
+	}
+}
