@@ -329,7 +329,7 @@ namespace MdcuCompanion.Data
 			{
 				IssueTemplate issue = new IssueTemplate();
 
-				var linkNode = item.Descendants("a").FirstOrDefault(x => x.HasClass("thumbnail"));
+				var linkNode = item.Descendants("a").FirstOrDefault(x => MarvelSpider.HasClass(x, "thumbnail"));
 				if (linkNode != null)
 				{
 					// Read Name
@@ -375,7 +375,7 @@ namespace MdcuCompanion.Data
 					issue.ImageUrl = img.Attributes["src"].Value;
 
 					// Score and number of ratings
-					var ratingsNode = item.Descendants("ul").FirstOrDefault(x => x.HasClass("ratingPanel aggregateRating"));
+					var ratingsNode = item.Descendants("ul").FirstOrDefault(x => MarvelSpider.HasClass(x, "ratingPanel aggregateRating"));
 					if (ratingsNode != null)
 					{
 						var nodes = ratingsNode.Descendants("li").ToArray();
@@ -402,7 +402,7 @@ namespace MdcuCompanion.Data
 
 
 					// Description
-					var descriptionNode = item.Descendants("p").FirstOrDefault(x => x.HasClass("browse_result_description"));
+					var descriptionNode = item.Descendants("p").FirstOrDefault(x => MarvelSpider.HasClass(x, "browse_result_description"));
 					if (descriptionNode != null)
 					{
 						string description = HttpUtility.HtmlDecode(descriptionNode.InnerText.Trim());
@@ -435,7 +435,7 @@ namespace MdcuCompanion.Data
 
 					// Release date
 					const string searchStr = "Orig. Published: ";
-					var dateHtml = item.Descendants("p").FirstOrDefault(x => x.HasClass("browse_result_sale grid-hidden"));
+					var dateHtml = item.Descendants("p").FirstOrDefault(x => MarvelSpider.HasClass(x, "browse_result_sale grid-hidden"));
 					if (scanDigitals)
 					{
 						var dateNodes = dateHtml.SelectNodes("span/time").ToArray();
