@@ -80,7 +80,7 @@ namespace MdcuCompanion.Data
 					return (UserSettings) ser.Deserialize(reader);
 				}
 			}
-			catch (XmlException e)
+			catch (InvalidOperationException e)
 			{
 				Trace.WriteLine(e.ToString());
 				return null;

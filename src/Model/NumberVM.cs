@@ -71,9 +71,7 @@ namespace MdcuCompanion.Model
 				
 				if (m_issues.Any(x => x.ReleaseDate != null))
 				{
-					// Min is taken over every issue, so this throws if any issue lacks a release
-					// date while another has one.
-					var minDate = m_issues.Min(x => x.ReleaseDate.Value);
+					var minDate = m_issues.Where(x => x.ReleaseDate.HasValue).Min(x => x.ReleaseDate.Value);
 					strb.AppendLine().Append(IssueVM.GetDateString(minDate));
 				}
 				return strb.ToString();
