@@ -26,7 +26,7 @@ namespace MdcuCompanion.Tests
 		{
 			var s = UserSettings.Instance;
 			AppDomain.CurrentDomain.SetData("settings", string.Join(" ", s.SerieStatusFilter, s.SerieSortCriteria1, s.SerieSortCriteria2,
-				s.SerieStartYear, s.OneShotFormats, s.OneShotSort, string.Join(",", s.ReadIssues)));
+				s.SerieStartYear, s.SerieMinDigitalIssues, s.OneShotStartReleaseYear, s.OneShotFormats, s.OneShotSort, string.Join(",", s.ReadIssues)));
 		}
 
 		[Fact]
@@ -36,7 +36,7 @@ namespace MdcuCompanion.Tests
 			File.WriteAllText(UserSettings.GetLocalPath("settings.bak"),
 				"<UserSettings><ReadIssues><int>7</int></ReadIssues><SerieStartYear>1975</SerieStartYear></UserSettings>");
 
-			Assert.Equal("All NameAsc NameAsc 1975 Digital NameAsc 7", FirstRead());
+			Assert.Equal("All NameAsc NameAsc 1975 1 1939 Digital NameAsc 7", FirstRead());
 		}
 
 		[Fact]
@@ -50,6 +50,8 @@ namespace MdcuCompanion.Tests
 				SerieSortCriteria1 = SerieSort.StartYearDesc,
 				SerieSortCriteria2 = SerieSort.DigitizePercentAsc,
 				SerieStartYear = 2001,
+				SerieMinDigitalIssues = 4,
+				OneShotStartReleaseYear = 1980,
 				OneShotFormats = OneShotFormats.Both,
 				OneShotSort = OneShotSort.ReleaseDateDesc,
 			};
@@ -57,7 +59,7 @@ namespace MdcuCompanion.Tests
 			settings.ReadIssues.Add(6);
 			settings.Save();
 
-			Assert.Equal("OngoingOnly StartYearDesc DigitizePercentAsc 2001 Both ReleaseDateDesc 5,6", FirstRead());
+			Assert.Equal("OngoingOnly StartYearDesc DigitizePercentAsc 2001 4 1980 Both ReleaseDateDesc 5,6", FirstRead());
 			Assert.Equal(previous, File.ReadAllText(UserSettings.GetLocalPath("settings.bak")));
 		}
 	}
