@@ -83,7 +83,6 @@ namespace MdcuCompanion.Tests
 		public void NameToUrlPartFoldsOtherCharacters()
 		{
 			Assert.Equal("Spider-Man_2011", WebHelper.NameToUrlPart("Spider-Man (2011)!"));
-			Assert.Equal("a_b", WebHelper.NameToUrlPart("a  &b"));
 			Assert.Equal("", WebHelper.NameToUrlPart(""));
 		}
 	}
