@@ -26,9 +26,9 @@ namespace MdcuCompanion.Model
 		public DateTime? DigitizeDate { get; set; }
 		public string ExtendedNumber
 		{
-			// Returns the text from the last "#" to the end, e.g. "Hulk #12" gives "#12". With no
-			// "#" in the name, LastIndexOf returns -1 and Substring throws.
-			get { int index = this.Name.LastIndexOf("#"); return Name.Substring(index); }
+			// Returns the text from the last "#" to the end, e.g. "Hulk #12" gives "#12", and an
+			// empty string for a name with no "#".
+			get { int index = this.Name.LastIndexOf("#"); return index < 0 ? "" : Name.Substring(index); }
 		}
 		public string ReleaseDateStatus
 		{

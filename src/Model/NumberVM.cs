@@ -47,9 +47,12 @@ namespace MdcuCompanion.Model
 			get { return m_issues.Any(x => x.HaveReadIt); }
 			set
 			{
-				// Marks only the first digital issue; First throws when the number has no digital
-				// issue, so callers must check first.
+				// Marks the first digital issue, and unmarking clears every read issue; First throws
+				// when the number has no digital issue, so callers must check first.
 				m_issues.First(x => x.DigitalID != null).HaveReadIt = value;
+				if (!value)
+					foreach (var issue in m_issues.Where(x => x.HaveReadIt))
+						issue.HaveReadIt = false;
 				NotifyPropertyChanged("HaveReadIt");
 				// Foreground depends on HaveReadIt and is raised too, so the bound colour updates.
 				NotifyPropertyChanged("Foreground");

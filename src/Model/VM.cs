@@ -164,11 +164,11 @@ namespace MdcuCompanion.Model
                 case SerieSort.NameAsc:
                     return series.StableOrderBy(x => x.FullName);
                 case SerieSort.NameDesc:
-                    return series.StableOrderBy(x => x.FullName).Reverse();
+                    return series.Reverse().StableOrderBy(x => x.FullName).Reverse();
                 case SerieSort.StartYearAsc:
                     return series.StableOrderBy(x => x.ComparableStartYear);
                 case SerieSort.StartYearDesc:
-                    return series.StableOrderBy(x => x.ComparableStartYear).Reverse();
+                    return series.Reverse().StableOrderBy(x => x.ComparableStartYear).Reverse();
                 case SerieSort.DigitizeNumbersAsc:
                     return series.StableOrderBy(x => x.DigitalNumberCount);
                 case SerieSort.DigitizeNumbersDesc:
@@ -182,7 +182,7 @@ namespace MdcuCompanion.Model
                 case SerieSort.LargestDigitizedSegmentAsc:
                     return series.StableOrderBy(x => x.LongestDigitalChunk);
                 case SerieSort.LargestDigitizedSegmentDesc:
-                    return series.StableOrderBy(x => x.LongestDigitalChunk).Reverse();
+                    return series.StableOrderBy(x => -x.LongestDigitalChunk);
             }
 
             // Only reached for a value not listed above. It is thrown immediately, not when the

@@ -35,6 +35,10 @@ namespace MdcuCompanion.Tests
 			Assert.True(number.HaveReadIt);
 			Assert.Contains(88, UserSettings.Instance.ReadIssues);
 			Assert.DoesNotContain(89, UserSettings.Instance.ReadIssues);
+
+			number.Issues[2].HaveReadIt = true;
+			number.HaveReadIt = false;
+			Assert.False(number.HaveReadIt);
 		}
 
 		[Fact]
@@ -47,6 +51,8 @@ namespace MdcuCompanion.Tests
 
 			Assert.Equal(new[] { "(d) B", "(d) C", "(p) A", "(p) B" }, number.Links.Select(x => x.FullName));
 			Assert.Equal("http://marvel.com/digital_comics/issue/3/B", number.Links.First().Url);
+			Assert.Equal("#12", new IssueVM { Name = "Hulk #12" }.ExtendedNumber);
+			Assert.Equal("", new IssueVM { Name = "Hulk Annual" }.ExtendedNumber);
 		}
 
 		[Fact]
