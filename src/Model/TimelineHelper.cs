@@ -213,10 +213,10 @@ namespace MdcuCompanion.Model
             if (TimelineWidth > endCoord)
                 chunks.Add(CreateChunk(0, 0, TimelineWidth - endCoord));
 
-            return SimplfiyChunks(chunks);
+            return SimplifyChunks(chunks);
         }
 
-        private static IEnumerable<ChunkVM> SimplfiyChunks(List<ChunkVM> chunks)
+        private static IEnumerable<ChunkVM> SimplifyChunks(List<ChunkVM> chunks)
         {
             // The list always holds at least the final chunk added above, so index 0 exists.
             ChunkVM previous = chunks[0];
