@@ -136,7 +136,7 @@ namespace MdcuCompanion.Model
             }
         }
 
-        public static IEnumerable<T> StableOrderBy<T, TKey>(this IEnumerable<T> list, Func<T, TKey> predicate)
+        public static IEnumerable<T> StableOrderBy<T, TKey>(this IEnumerable<T> list, Func<T, TKey> keySelector)
         {
             Comparer<TKey> comparer = Comparer<TKey>.Default;
 
@@ -145,7 +145,7 @@ namespace MdcuCompanion.Model
             List<Tuple<T, int>> keys = list.Select((value, index) => Tuple.Create(value, index)).ToList();
             keys.Sort((x, y) =>
             {
-                int diff = comparer.Compare(predicate(x.Item1), predicate(y.Item1));
+                int diff = comparer.Compare(keySelector(x.Item1), keySelector(y.Item1));
                 if (diff == 0)
                     diff = x.Item2 - y.Item2;
                 return diff;
