@@ -246,23 +246,23 @@ namespace MdcuCompanion
         {
             get
             {
-                if (m_selectedIssueLinkProvider == null)
+                if (m_selectedIssueLinkProviderContainer == null)
                     return null;
-                ListBoxItem listBoxItem = m_selectedIssueLinkProvider as ListBoxItem;
+                ListBoxItem listBoxItem = m_selectedIssueLinkProviderContainer as ListBoxItem;
                 if (listBoxItem != null)
                     return listBoxItem.Content as IssueLinkProviderVM;
-                return m_selectedIssueLinkProvider as IssueLinkProviderVM;
+                return m_selectedIssueLinkProviderContainer as IssueLinkProviderVM;
             }
         }
 
         public object SelectedSerieIssueLinkProviderContainer
         {
-            get { return m_selectedIssueLinkProvider; }
+            get { return m_selectedIssueLinkProviderContainer; }
             set
             {
-                if (m_selectedIssueLinkProvider == value)
+                if (m_selectedIssueLinkProviderContainer == value)
                     return;
-                m_selectedIssueLinkProvider = value;
+                m_selectedIssueLinkProviderContainer = value;
                 NotifyPropertyChanged("SelectedSerieIssueDescription");
                 NotifyPropertyChanged("SelectedSerieIssueLinksToggleButtonText");
                 NotifyPropertyChanged("SelectedSerieIssueLinkProviderContainer");
@@ -270,7 +270,7 @@ namespace MdcuCompanion
                 NotifyPropertyChanged("SelectedSerieIssueLinks");
             }
         }
-        private object m_selectedIssueLinkProvider;
+        private object m_selectedIssueLinkProviderContainer;
 
         public string SelectedSerieIssueDescription
         {
