@@ -56,7 +56,7 @@ namespace MdcuCompanion.Model
         /// </summary>
         private static readonly DateTime TimelineEnd = DateTime.UtcNow;
         private static readonly DateTime TimelineOrigin = new DateTime(1939, 1, 1);
-        private static readonly TimeSpan TimelineSpan = DateTime.UtcNow - new DateTime(1939, 1, 1);
+        private static readonly TimeSpan TimelineSpan = DateTime.UtcNow - TimelineOrigin;
 
         public const int TimelineWidth = 200;
         public const int TimelineHeight = 16;
