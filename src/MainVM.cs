@@ -367,7 +367,7 @@ namespace MdcuCompanion
             get { return (int)m_sortCriteria1 - 1; }
             set
             {
-                SerieSort candidate = (SerieSort)((value) + 1);
+                SerieSort candidate = (SerieSort)(value + 1);
                 if (m_sortCriteria1 == candidate)
                     return;
                 m_sortCriteria1 = candidate;
@@ -382,7 +382,7 @@ namespace MdcuCompanion
             get { return (int)m_sortCriteria2 - 1; }
             set
             {
-                SerieSort candidate = (SerieSort)((value) + 1);
+                SerieSort candidate = (SerieSort)(value + 1);
                 if (m_sortCriteria2 == candidate)
                     return;
                 m_sortCriteria2 = candidate;

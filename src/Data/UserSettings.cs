@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Xml;
 using System.Xml.Serialization;
 
 using SerieStatusFilter = MdcuCompanion.Model.SerieStatusFilter;
@@ -46,8 +45,7 @@ namespace MdcuCompanion.Data
 			var directory = Path.Combine(userDirectory, "MdcuCompanion");
 			if (!Directory.Exists(directory))
 				Directory.CreateDirectory(directory);
-			var path = Path.Combine(directory, fileName);
-			return path;
+			return Path.Combine(directory, fileName);
 		}
 		
 		static string FileName { get { return GetLocalPath("settings.xml"); } }

@@ -23,8 +23,7 @@ namespace MdcuCompanion.Model
 				var req = index + 1;
 				EnsureCapacity(req);
 				
-				var item = m_array[index];
-				return item;
+				return m_array[index];
 			}
 			set
 			{
